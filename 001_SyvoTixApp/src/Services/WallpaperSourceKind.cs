@@ -1,0 +1,9 @@
+namespace SyvoTix.App.Services;
+
+public enum WallpaperSourceKind
+{
+    None,
+    Video,
+    AnimatedGif,
+    StaticImage
+}

@@ -1,0 +1,9 @@
+namespace SyvoTix.App.ViewModels;
+
+public enum LogLevel
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}
