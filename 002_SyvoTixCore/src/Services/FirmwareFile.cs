@@ -2,9 +2,20 @@ using System.Security.Cryptography;
 
 namespace SyvoTix.Core.Services
 {
-    /// <summary>固件解包共用：把源文件中的一段原样复制到输出并计入校验。</summary>
+    /// <summary>固件解包共用的读取与复制。</summary>
     internal static class FirmwareFile
     {
+        public static uint ReadUInt32(Stream source, long offset) => BitConverter.ToUInt32(ReadRange(source, offset, 4));
+
+        public static byte[] ReadRange(Stream source, long offset, long length)
+        {
+            var buffer = new byte[length];
+            source.Position = offset;
+            source.ReadExactly(buffer);
+            return buffer;
+        }
+
+        /// <summary>把源文件中的一段原样复制到输出并计入校验。</summary>
         public static void CopyPlain(Stream source, long offset, long length, Stream output, IncrementalHash? hash)
         {
             var buffer = new byte[1 << 20];

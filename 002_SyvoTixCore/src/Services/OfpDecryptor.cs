@@ -37,7 +37,7 @@ namespace SyvoTix.Core.Services
             using var fs = File.OpenRead(file);
             int page = 0;
             foreach (var p in new[] { 0x200, 0x1000 })
-                if (fs.Length >= p && ReadUInt32(fs, fs.Length - p + 0x10) == 0x7CEF) { page = p; break; }
+                if (fs.Length >= p && FirmwareFile.ReadUInt32(fs, fs.Length - p + 0x10) == 0x7CEF) { page = p; break; }
             if (page == 0)
             {
                 _log("未知的 OFP 格式");
@@ -45,10 +45,10 @@ namespace SyvoTix.Core.Services
             }
 
             long footer = fs.Length - page;
-            long xmlOffset = (long)ReadUInt32(fs, footer + 0x14) * page;
-            long xmlLength = ReadUInt32(fs, footer + 0x18);
+            long xmlOffset = (long)FirmwareFile.ReadUInt32(fs, footer + 0x14) * page;
+            long xmlLength = FirmwareFile.ReadUInt32(fs, footer + 0x18);
             if (xmlLength < 200) xmlLength = footer - xmlOffset - 0x57;
-            var encryptedXml = ReadRange(fs, xmlOffset, xmlLength);
+            var encryptedXml = FirmwareFile.ReadRange(fs, xmlOffset, xmlLength);
 
             foreach (var entry in Keys)
             {
@@ -92,7 +92,7 @@ namespace SyvoTix.Core.Services
                     var fileName = Path.GetFileName(name);
                     using (var output = File.Create(Path.Combine(outDir, fileName)))
                     {
-                        var head = DecryptCfb(aes, iv, ReadRange(fs, start, decrypted));
+                        var head = DecryptCfb(aes, iv, FirmwareFile.ReadRange(fs, start, decrypted));
                         output.Write(head);
                         hash?.AppendData(head);
                         FirmwareFile.CopyPlain(fs, start + decrypted, length - decrypted, output, hash);
@@ -135,16 +135,6 @@ namespace SyvoTix.Core.Services
             var padded = new byte[(data.Length + 15) / 16 * 16];
             data.CopyTo(padded, 0);
             return aes.DecryptCfb(padded, iv, PaddingMode.None, 128)[..data.Length];
-        }
-
-        private static uint ReadUInt32(FileStream fs, long offset) => BitConverter.ToUInt32(ReadRange(fs, offset, 4));
-
-        private static byte[] ReadRange(FileStream fs, long offset, long length)
-        {
-            var buffer = new byte[length];
-            fs.Position = offset;
-            fs.ReadExactly(buffer);
-            return buffer;
         }
     }
 }

@@ -34,14 +34,14 @@ namespace SyvoTix.Core.Services
         public string? Decrypt(string file)
         {
             using var fs = File.OpenRead(file);
-            if (fs.Length < 0x200 || ReadUInt32(fs, fs.Length - 0x200 + 0x10) != 0x7CEF)
+            if (fs.Length < 0x200 || FirmwareFile.ReadUInt32(fs, fs.Length - 0x200 + 0x10) != 0x7CEF)
             {
                 _log("未知的 OPS 格式");
                 return null;
             }
-            long xmlLength = ReadUInt32(fs, fs.Length - 0x200 + 0x18);
+            long xmlLength = FirmwareFile.ReadUInt32(fs, fs.Length - 0x200 + 0x18);
             long pad = 0x200 - xmlLength % 0x200;
-            var encryptedXml = ReadRange(fs, fs.Length - 0x200 - (xmlLength + pad), xmlLength + pad);
+            var encryptedXml = FirmwareFile.ReadRange(fs, fs.Length - 0x200 - (xmlLength + pad), xmlLength + pad);
 
             foreach (var key in KeyLists)
             {
@@ -70,7 +70,7 @@ namespace SyvoTix.Core.Services
                     {
                         var (fileName, start, length) = Describe(item);
                         if (fileName.Length == 0) continue;
-                        var data = ReadRange(fs, start, (length + 3) / 4 * 4);
+                        var data = FirmwareFile.ReadRange(fs, start, (length + 3) / 4 * 4);
                         File.WriteAllBytes(Path.Combine(outDir, fileName), Crypt(data, key, encrypt: false)[..(int)length]);
                         _log($"已解密 {fileName} ({length} 字节)");
                     }
@@ -214,16 +214,6 @@ namespace SyvoTix.Core.Services
             var words = new uint[padded.Length / 4];
             for (int i = 0; i < words.Length; i++) words[i] = BinaryPrimitives.ReadUInt32LittleEndian(padded.AsSpan(i * 4));
             return words;
-        }
-
-        private static uint ReadUInt32(FileStream fs, long offset) => BitConverter.ToUInt32(ReadRange(fs, offset, 4));
-
-        private static byte[] ReadRange(FileStream fs, long offset, long length)
-        {
-            var buffer = new byte[length];
-            fs.Position = offset;
-            fs.ReadExactly(buffer);
-            return buffer;
         }
     }
 }
