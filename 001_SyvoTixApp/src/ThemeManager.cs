@@ -23,6 +23,7 @@ public static class ThemeManager
     private static readonly (string Key, System.Windows.Media.Color Color)[] DarkTokens =
     [
         ("Theme.Bg", System.Windows.Media.Color.FromRgb(0x20, 0x20, 0x20)),
+        ("Theme.Background", System.Windows.Media.Color.FromRgb(0x20, 0x20, 0x20)),
         ("Theme.BgTint", System.Windows.Media.Color.FromArgb(0xAB, 0x20, 0x20, 0x20)),
         ("Theme.Surface", System.Windows.Media.Color.FromRgb(0x2B, 0x2B, 0x2B)),
         ("Theme.SurfaceAlt", System.Windows.Media.Color.FromRgb(0x27, 0x27, 0x27)),
@@ -71,6 +72,7 @@ public static class ThemeManager
     private static readonly (string Key, System.Windows.Media.Color Color)[] LightTokens =
     [
         ("Theme.Bg", System.Windows.Media.Color.FromRgb(0xF3, 0xF3, 0xF3)),
+        ("Theme.Background", System.Windows.Media.Color.FromRgb(0xF3, 0xF3, 0xF3)),
         ("Theme.BgTint", System.Windows.Media.Color.FromArgb(0x9E, 0xF3, 0xF3, 0xF3)),
         ("Theme.Surface", System.Windows.Media.Color.FromRgb(0xFF, 0xFF, 0xFF)),
         ("Theme.SurfaceAlt", System.Windows.Media.Color.FromRgb(0xF7, 0xF7, 0xF7)),

@@ -21,7 +21,7 @@ public static class WindowAnimation
             if (!window.IsLoaded)
                 await Task.Delay(10);
             var tween  = Motion.Tween(0, 1, durationMs, Motion.SilkEase);
-            var settle = Motion.Settle(0.945, 1.0, durationMs, threshold: 0.008);
+            var settle = Motion.Settle(0.945, 1.0, durationMs, overshoot: 0.008);
 
             window.Opacity         = 0;
             window.RenderTransform = new ScaleTransform(1, 1);

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace SyvoTix.App;
 
-public partial class FeaturePage : UserControl
+public partial class EdlFlashPage : UserControl
 {
     private readonly DispatcherTimer _tipTimer;
     private readonly string[] _tips = new[]
@@ -78,7 +78,7 @@ public partial class FeaturePage : UserControl
     };
     private readonly Random _random = new();
 
-    public FeaturePage()
+    public EdlFlashPage()
     {
         InitializeComponent();
         _tipTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
