@@ -302,7 +302,7 @@ public partial class PayloadPage : BasePage
         return Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string FormatSize(long bytes)
+    internal static string FormatSize(long bytes)
     {
         if (bytes < 1024) return $"{bytes} B";
         if (bytes < 1024 * 1024) return $"{bytes / 1024.0:F1} KB";
