@@ -2,7 +2,6 @@ using SyvoTix.Core.Services;
 
 namespace SyvoTix.Core.Tests;
 
-[Collection("Phone")]
 public class EdlManagerTests : PhoneTestBase
 {
     [Fact]

@@ -3,10 +3,10 @@ using System.Net;
 using System.Text;
 using SyvoTix.Core.PlatformTools;
 
-namespace SyvoTix.Core.Tests;
+// The phone tests point TMPDIR and the server address at their own folders: no test runs beside them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-[CollectionDefinition("Phone", DisableParallelization = true)]
-public class PhoneCollection { }
+namespace SyvoTix.Core.Tests;
 
 /// <summary>
 /// Each test gets its own temp folder (TMPDIR, so the tools folder is new), its own phone

@@ -2,7 +2,6 @@ using SyvoTix.Core.PlatformTools;
 
 namespace SyvoTix.Core.Tests;
 
-[Collection("Phone")]
 public class PlatformToolsManagerTests : PhoneTestBase
 {
     [Fact]
