@@ -12,8 +12,8 @@ public partial class App : Application
         // 所有页面的 FindResource("Theme.*") 依赖主题资源
         ThemeManager.ApplyTheme(ThemeManager.DetectSystemTheme());
 
-        // 未同意当前版本（v3）条款：先弹条款，拒绝则退出
-        if (AppSettings.Current.LegalAcceptedVersion < 3)
+        // 未同意当前版本条款：先弹条款，拒绝则退出
+        if (AppSettings.Current.LegalAcceptedVersion < DisclaimerDialog.CurrentVersion)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var dialog = new DisclaimerDialog(true) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
