@@ -95,14 +95,10 @@ public partial class EdlFlashPage : UserControl
     private void LoaderBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;
-        var dialog = new OpenFileDialog
+        var path = Dialogs.LoaderPickerDialog.Pick(Window.GetWindow(this), vm.LoaderPath);
+        if (path != null)
         {
-            Filter = "Loader文件|*.mbn;*.elf;*.bin;*.signed|所有文件|*.*",
-            Title = "选择Loader文件"
-        };
-        if (dialog.ShowDialog() == true)
-        {
-            vm.LoaderPath = dialog.FileName;
+            vm.LoaderPath = path;
         }
     }
 

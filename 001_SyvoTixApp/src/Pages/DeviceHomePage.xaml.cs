@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using SyvoTix.App.Services;
+using SyvoTix.Core.PlatformTools;
 
 namespace SyvoTix.App.Pages;
 
@@ -14,6 +15,7 @@ public partial class DeviceHomePage : BasePage
     private readonly DispatcherTimer _autoRefreshTimer = new();
     private bool _isAutoRefreshEnabled = false;
     private string _currentMode = "none";
+    private static readonly PlatformToolsManager Tools = new();
 
     public DeviceHomePage()
     {
@@ -30,13 +32,13 @@ public partial class DeviceHomePage : BasePage
     {
         await Task.Run(() =>
         {
-            var adbResult = RunCommand("adb", "devices");
+            var adbResult = RunAdbCommand("devices");
             if (adbResult.Contains("device") && !adbResult.Contains("offline"))
             {
                 var lines = adbResult.Split('\n').Skip(1);
                 if (lines.Any(line => line.Trim().EndsWith("\tdevice")))
                 {
-                    var buildType = RunCommand("adb", "shell getprop ro.build.type").Trim();
+                    var buildType = RunAdbCommand("shell getprop ro.build.type").Trim();
                     if (buildType == "userdebug" || buildType == "eng" || buildType.Contains("recovery"))
                     {
                         Dispatcher.Invoke(() => _currentMode = "recovery");
@@ -49,14 +51,14 @@ public partial class DeviceHomePage : BasePage
                 }
             }
 
-            var fastbootResult = RunCommand("fastboot", "devices");
+            var fastbootResult = RunFastbootCommand("devices");
             if (fastbootResult.Contains("fastboot"))
             {
                 Dispatcher.Invoke(() => _currentMode = "fastboot");
                 return;
             }
 
-            var edlResult = RunCommand("adb", "devices -l");
+            var edlResult = RunAdbCommand("devices -l");
             if (edlResult.Contains("9008") || edlResult.Contains("Qualcomm"))
             {
                 Dispatcher.Invoke(() => _currentMode = "edl");
@@ -410,11 +412,11 @@ public partial class DeviceHomePage : BasePage
 
     private static string RunAdbCommand(string arguments)
     {
-        return RunCommand("adb", arguments);
+        return RunCommand(Tools.GetAdbPath(), arguments);
     }
 
     private static string RunFastbootCommand(string arguments)
     {
-        return RunCommand("fastboot", arguments);
+        return RunCommand(Tools.GetFastbootPath(), arguments);
     }
 }
