@@ -15,7 +15,7 @@ var usage = new ConcurrentDictionary<(string User, string Day, string Key), int>
 var tokenLife = TimeSpan.FromDays(7);
 var stubsDir = Path.GetFullPath(Path.Combine(app.Environment.ContentRootPath, ".."));
 // Package name -> folder of stubs/ whose files it zips, each as <file>.exe.
-var packages = new Dictionary<string, string> { ["tools"] = "phone" };
+var packages = new Dictionary<string, string> { ["tools"] = "phone", ["scrcpy"] = "scrcpy" };
 
 // The same defaults as the client's MembershipService.
 var normalLimits = new Dictionary<string, int>
