@@ -400,9 +400,10 @@ public partial class DeviceHomePage : BasePage
                 CreateNoWindow = true
             };
             process.Start();
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            return output;
+            return output + errorTask.Result;
         }
         catch
         {
