@@ -95,8 +95,8 @@ public class BasePage : UserControl
     }
 
     // 日志委托：写入页面的 TxtLog（TextBox 或 RichTextBox）。
-    protected void LogInfo(string message)    { var t = LogTarget; if (t != null) PageLog.Info(t, message); }
-    protected void LogSuccess(string message) { var t = LogTarget; if (t != null) PageLog.Success(t, message); }
-    protected void LogWarning(string message) { var t = LogTarget; if (t != null) PageLog.Warning(t, message); }
-    protected void LogError(string message)   { var t = LogTarget; if (t != null) PageLog.Error(t, message); }
+    protected void LogInfo(string message)    => Dispatcher.Invoke(() => { var t = LogTarget; if (t != null) PageLog.Info(t, message); });
+    protected void LogSuccess(string message) => Dispatcher.Invoke(() => { var t = LogTarget; if (t != null) PageLog.Success(t, message); });
+    protected void LogWarning(string message) => Dispatcher.Invoke(() => { var t = LogTarget; if (t != null) PageLog.Warning(t, message); });
+    protected void LogError(string message)   => Dispatcher.Invoke(() => { var t = LogTarget; if (t != null) PageLog.Error(t, message); });
 }
