@@ -96,6 +96,7 @@ public partial class PayloadPage : BasePage
             }
 
             DgPartitions.ItemsSource = _partitions;
+            DgPartitions.Items.Refresh();
             TxtInfo.Text = $"文件: {Path.GetFileName(file)}\n" +
                           $"分区数: {_partitions.Count}\n" +
                           $"总大小: {FormatSize(new FileInfo(file).Length)}";
@@ -151,6 +152,7 @@ public partial class PayloadPage : BasePage
             if (_partitions.Count > 0)
             {
                 DgPartitions.ItemsSource = _partitions;
+                DgPartitions.Items.Refresh();
                 TxtInfo.Text = $"文件: {Path.GetFileName(file)}\n检测到 {_partitions.Count} 个分区名（格式不标准）";
                 LogWarning($"[Payload] 使用名称检测模式，找到 {_partitions.Count} 个分区");
             }
