@@ -88,7 +88,7 @@ public abstract class PhoneTestBase : IDisposable
         return dir.FullName;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         l.Start();

@@ -44,7 +44,7 @@ public class BackgroundDownloader : IDisposable
     public void Cancel()
     {
         var cts = _cts;
-        if (cts != null) { try { cts.Cancel(); } catch { } _cts = null; }
+        if (cts != null) { try { cts.Cancel(); } catch { } }
     }
 
     /// <summary>
@@ -100,7 +100,8 @@ public class BackgroundDownloader : IDisposable
                     progress.TotalBytes = totalBytes;
 
                     await using var stream = await response.Content.ReadAsStreamAsync(ct);
-                    using var fs = new FileStream(task.SavePath, FileMode.Create, FileAccess.Write, FileShare.None);
+                    // Write to a .part file; only a complete download replaces the target, so a broken one is never taken as done
+                    using var fs = new FileStream(task.SavePath + ".part", FileMode.Create, FileAccess.Write, FileShare.None);
 
                     var buffer = new byte[81920]; // 80KB buffer
                     long downloaded = 0;
@@ -134,6 +135,9 @@ public class BackgroundDownloader : IDisposable
                         }
                     }
 
+                    fs.Close();
+                    File.Move(task.SavePath + ".part", task.SavePath, true);
+
                     // Final progress report
                     progress.BytesReceived = downloaded;
                     progress.Status = task.Description;
@@ -142,7 +146,7 @@ public class BackgroundDownloader : IDisposable
                     ProgressChanged?.Invoke(progress);
                     return true;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw; // don't retry on cancel
                 }
@@ -161,7 +165,7 @@ public class BackgroundDownloader : IDisposable
             ProgressChanged?.Invoke(progress);
             return false;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             progress.Status = task.Description;
             progress.Detail = "下载已取消";
@@ -179,10 +183,10 @@ public class BackgroundDownloader : IDisposable
         }
         finally
         {
-            Interlocked.Exchange(ref _isDownloading, 0);
             var cts = _cts;
             _cts = null;
             try { cts?.Dispose(); } catch { }
+            Interlocked.Exchange(ref _isDownloading, 0);
         }
     }
 
@@ -259,7 +263,7 @@ public class BackgroundDownloader : IDisposable
                     ProgressChanged?.Invoke(progress);
                     return true;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw;
                 }
@@ -278,7 +282,7 @@ public class BackgroundDownloader : IDisposable
             ProgressChanged?.Invoke(progress);
             return false;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             progress.Status = description;
             progress.Detail = "已取消";
@@ -296,10 +300,10 @@ public class BackgroundDownloader : IDisposable
         }
         finally
         {
-            Interlocked.Exchange(ref _isDownloading, 0);
             var cts = _cts;
             _cts = null;
             try { cts?.Dispose(); } catch { }
+            Interlocked.Exchange(ref _isDownloading, 0);
         }
     }
 
