@@ -7,6 +7,7 @@ namespace SyvoTix.App;
 public partial class LogPage : UserControl
 {
     private readonly DispatcherTimer _scrollTimer;
+    private double _lastExtentHeight;
 
     public LogPage()
     {
@@ -23,7 +24,10 @@ public partial class LogPage : UserControl
     {
         if (AllLogTextBox.Template?.FindName("PART_ContentHost", AllLogTextBox) is ScrollViewer scrollViewer)
         {
-            scrollViewer.ScrollToEnd();
+            // 只在停留在底部时跟随新日志，向上翻看时不打断
+            if (scrollViewer.VerticalOffset + scrollViewer.ViewportHeight >= _lastExtentHeight - 1)
+                scrollViewer.ScrollToEnd();
+            _lastExtentHeight = scrollViewer.ExtentHeight;
         }
     }
 }

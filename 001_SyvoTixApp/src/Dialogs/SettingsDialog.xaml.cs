@@ -153,8 +153,10 @@ namespace SyvoTix.App.Dialogs
             _settings.BackgroundImagePath = "";
             _settings.Save();
             PreviewImage.Source = null;
+            PreviewHint.Text = "未选择背景图片";
             PreviewHint.Visibility = Visibility.Visible;
             TxtImagePath.Text = "未选择";
+            TxtImagePath.Foreground = (System.Windows.Media.Brush)FindResource("Theme.TextSecondary");
             ApplyBackground();
         }
 

@@ -35,13 +35,14 @@ public partial class WallpaperEnginePickerDialog : Window
         return System.Threading.Tasks.Task.Run(() =>
         {
             var all = new System.Collections.Generic.List<SyvoTix.App.Services.WallpaperEngineService.WallpaperItem>();
+            string? error = null;
             try
             {
                 all.AddRange(SyvoTix.App.Services.WallpaperEngineService.Discover());
                 if (!string.IsNullOrWhiteSpace(extraFolder))
                     all.AddRange(SyvoTix.App.Services.WallpaperEngineService.DiscoverIn(extraFolder));
             }
-            catch { }
+            catch (Exception ex) { error = ex.Message; }
 
             var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var allU = new System.Collections.Generic.List<SyvoTix.App.Services.WallpaperEngineService.WallpaperItem>();
@@ -64,7 +65,11 @@ public partial class WallpaperEnginePickerDialog : Window
                 else hidden++;
             }
 
-            Dispatcher.Invoke(() => ShowResult(playable, extraFolder, hidden));
+            Dispatcher.Invoke(() =>
+            {
+                ShowResult(playable, extraFolder, hidden);
+                if (error != null) SetHint("扫描出错: " + error);
+            });
         });
     }
 

@@ -243,11 +243,24 @@ public partial class AndroidToolsPage : BasePage
                 "fastboot_scripts");
             Directory.CreateDirectory(outputDir);
 
-            var tools = new Core.PlatformTools.PlatformToolsManager(msg => LogInfo(msg));
-            await tools.EnsureToolsExistAsync();
-
-            var (success, output, _) = await tools.ExecuteAdbAsync(
-                $"shell payload_dumper --out \"{outputDir}\" \"{file}\"", 30000);
+            // payload_dumper 在本机运行（路径都是电脑上的），本机没有时生成脚本模板
+            var success = false;
+            var output = "";
+            try
+            {
+                var psi = new System.Diagnostics.ProcessStartInfo("payload_dumper")
+                {
+                    ArgumentList = { "--out", outputDir, file },
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                };
+                using var process = System.Diagnostics.Process.Start(psi)!;
+                output = await process.StandardOutput.ReadToEndAsync();
+                await process.WaitForExitAsync();
+                success = process.ExitCode == 0;
+            }
+            catch (System.ComponentModel.Win32Exception) { }
 
             if (success && !string.IsNullOrEmpty(output))
             {
@@ -330,8 +343,11 @@ public partial class AndroidToolsPage : BasePage
 
             if (success)
             {
-                await tools.ExecuteAdbAsync($"pull /sdcard/{part}.img .", 30000);
-                LogSuccess($"[TWRP] 读取完成: {part}.img");
+                var (pulled, _, pullError) = await tools.ExecuteAdbAsync($"pull /sdcard/{part}.img .", 30000);
+                if (pulled)
+                    LogSuccess($"[TWRP] 读取完成: {part}.img");
+                else
+                    LogError($"[TWRP] 导出失败: {pullError}");
             }
             else
             {
@@ -371,7 +387,12 @@ public partial class AndroidToolsPage : BasePage
             await tools.EnsureToolsExistAsync();
 
             LogInfo($"[TWRP] 推送 {Path.GetFileName(dialog.FileName)}...");
-            await tools.ExecuteAdbAsync($"push \"{dialog.FileName}\" /sdcard/{part}.img", 30000);
+            var (pushed, _, pushError) = await tools.ExecuteAdbAsync($"push \"{dialog.FileName}\" /sdcard/{part}.img", 30000);
+            if (!pushed)
+            {
+                LogError($"[TWRP] 推送失败: {pushError}");
+                return;
+            }
 
             LogInfo($"[TWRP] 写入分区 {part}...");
             var (success, _, error) = await tools.ExecuteAdbAsync(
@@ -409,7 +430,7 @@ public partial class AndroidToolsPage : BasePage
             await tools.EnsureToolsExistAsync();
 
             var (success, _, error) = await tools.ExecuteAdbAsync(
-                $"shell su -c 'dd if=/dev/zero of=/dev/block/by-name/{part} bs=1 count=1'", 30000);
+                $"shell su -c 'dd if=/dev/zero of=/dev/block/by-name/{part} bs=1048576 iflag=count_bytes count=$(blockdev --getsize64 /dev/block/by-name/{part})'", 30000);
 
             if (success)
                 LogSuccess($"[TWRP] 擦除完成: {part}");
@@ -442,7 +463,7 @@ public partial class AndroidToolsPage : BasePage
 
             if (success && !string.IsNullOrEmpty(output))
             {
-                var model = output.Trim();
+                var model = System.Security.SecurityElement.Escape(output.Trim().TrimEnd('\0'));
                 var ocdtContent = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
                     "<DeviceInfo>\n" +
                     $"  <Model>{model}</Model>\n" +

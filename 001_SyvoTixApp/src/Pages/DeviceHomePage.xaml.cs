@@ -21,10 +21,12 @@ public partial class DeviceHomePage : BasePage
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        Unloaded += (_, _) => _autoRefreshTimer.Stop();
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_isAutoRefreshEnabled) _autoRefreshTimer.Start();
         await DetectDeviceModeAsync();
     }
 
@@ -36,10 +38,10 @@ public partial class DeviceHomePage : BasePage
             if (adbResult.Contains("device") && !adbResult.Contains("offline"))
             {
                 var lines = adbResult.Split('\n').Skip(1);
-                if (lines.Any(line => line.Trim().EndsWith("\tdevice")))
+                if (lines.Any(line => line.Trim().EndsWith("\tdevice") || line.Trim().EndsWith("\trecovery")))
                 {
                     var buildType = RunAdbCommand("shell getprop ro.build.type").Trim();
-                    if (buildType == "userdebug" || buildType == "eng" || buildType.Contains("recovery"))
+                    if (adbResult.Contains("\trecovery") || buildType.Contains("recovery"))
                     {
                         Dispatcher.Invoke(() => _currentMode = "recovery");
                     }
@@ -58,8 +60,7 @@ public partial class DeviceHomePage : BasePage
                 return;
             }
 
-            var edlResult = RunAdbCommand("devices -l");
-            if (edlResult.Contains("9008") || edlResult.Contains("Qualcomm"))
+            if (new SyvoTix.Core.Services.EdlManager().IsInEdlMode())
             {
                 Dispatcher.Invoke(() => _currentMode = "edl");
                 return;
@@ -333,25 +334,36 @@ public partial class DeviceHomePage : BasePage
         RunFastboot("oem unlock");
     }
 
-    private void BtnFastbootGetvarUnlocked_Click(object sender, RoutedEventArgs e)
+    private async void BtnFastbootGetvarUnlocked_Click(object sender, RoutedEventArgs e)
     {
-        var result = RunFastbootCommand("getvar unlocked");
-        var unlocked = result?.Trim() ?? "";
+        var (success, output, error) = await Tools.ExecuteFastbootAsync("getvar unlocked");
+        if (!success)
+        {
+            LogError("[Fastboot] 读取失败: " + error.Trim());
+            return;
+        }
+        var unlocked = (output + error).Trim();
         LogInfo("[Fastboot] Bootloader 状态: " + (unlocked.Contains("yes") ? "已解锁" : "已锁定"));
     }
 
-    private void RunReboot(string command)
+    private async void RunReboot(string command)
     {
-        RunAdbCommand(command);
+        var (success, _, error) = await Tools.ExecuteAdbAsync(command);
         LogInfo($"执行: adb {command}");
-        ShowSuccess($"已发送: adb {command}", 4000);
+        if (success)
+            ShowSuccess($"已发送: adb {command}", 4000);
+        else
+            ShowError($"执行失败: adb {command}: {error.Trim()}", 5000);
     }
 
-    private void RunFastboot(string command)
+    private async void RunFastboot(string command)
     {
-        RunFastbootCommand(command);
+        var (success, _, error) = await Tools.ExecuteFastbootAsync(command);
         LogInfo($"执行: fastboot {command}");
-        ShowSuccess($"已发送: fastboot {command}", 4000);
+        if (success)
+            ShowSuccess($"已发送: fastboot {command}", 4000);
+        else
+            ShowError($"执行失败: fastboot {command}: {error.Trim()}", 5000);
     }
 
     private async void BtnRefresh_Click(object sender, RoutedEventArgs e)

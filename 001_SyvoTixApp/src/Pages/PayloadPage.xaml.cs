@@ -128,7 +128,7 @@ public partial class PayloadPage : BasePage
             foreach (var part in knownPartitions)
             {
                 var partBytes = Encoding.ASCII.GetBytes(part);
-                for (int i = 0; i < buf.Length - partBytes.Length; i++)
+                for (int i = 0; i <= buf.Length - partBytes.Length; i++)
                 {
                     bool match = true;
                     for (int j = 0; j < partBytes.Length; j++)
@@ -273,7 +273,10 @@ public partial class PayloadPage : BasePage
                         await outFs.WriteAsync(buf, 0, read);
                         remaining -= read;
                     }
-                    LogSuccess($"[Payload] 已提取: {outputPath}");
+                    if (remaining > 0)
+                        LogError($"[Payload] {part.Name} 数据不完整，缺少 {remaining} 字节: {outputPath}");
+                    else
+                        LogSuccess($"[Payload] 已提取: {outputPath}");
                 }
                 else
                 {

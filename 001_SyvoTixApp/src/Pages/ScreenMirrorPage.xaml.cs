@@ -259,7 +259,7 @@ public partial class ScreenMirrorPage : BasePage
             var ip = TxtDeviceIp.Text?.Trim();
             if (!string.IsNullOrEmpty(ip) && ip != "192.168.")
             {
-                args += $" {ip}:5555";
+                args += $" --serial={ip}:5555";
             }
         }
 
@@ -389,7 +389,10 @@ public partial class ScreenMirrorPage : BasePage
                 {
                     LogInfo("[投屏] scrcpy 已退出");
                     if (_scrcpyProcess == process)
+                    {
                         _scrcpyProcess = null;
+                        process.Dispose();
+                    }
                 });
             };
 
@@ -571,8 +574,8 @@ public partial class ScreenMirrorPage : BasePage
                 return;
             }
 
-            // POWER 键（26）会切换屏幕电源状态
-            var (success, _, err) = await _tools.ExecuteAdbAsync("shell input keyevent 26", 15000);
+            // SLEEP 键（223）只关闭屏幕；POWER 键（26）会切换屏幕电源状态，屏幕已关时反而会点亮
+            var (success, _, err) = await _tools.ExecuteAdbAsync("shell input keyevent 223", 15000);
             if (!success)
             {
                 LogError("[投屏] 息屏失败: " + err);

@@ -7,16 +7,16 @@ namespace SyvoTix.App.Services;
 
 public static class Notify
 {
-    private static DispatcherTimer? _activeTimer;
+    // 每个通知容器各有自己的自动隐藏计时器
+    private static readonly Dictionary<Border, DispatcherTimer> _activeTimers = new();
 
     public static void Show(Border container, string message, bool isError = false, int autoHideMs = 4000)
     {
         if (container is null) return;
 
-        if (_activeTimer is not null)
+        if (_activeTimers.Remove(container, out var previous))
         {
-            _activeTimer.Stop();
-            _activeTimer = null;
+            previous.Stop();
         }
 
         container.Visibility = Visibility.Visible;
@@ -43,13 +43,13 @@ public static class Notify
         if (autoHideMs > 0)
         {
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(autoHideMs) };
-            _activeTimer = timer;
+            _activeTimers[container] = timer;
 
             timer.Tick += (_, _) =>
             {
                 container.Visibility = Visibility.Collapsed;
                 timer.Stop();
-                _activeTimer = null;
+                _activeTimers.Remove(container);
             };
 
             timer.Start();
@@ -58,10 +58,9 @@ public static class Notify
 
     public static void Hide(Border container)
     {
-        if (_activeTimer is not null)
+        if (container is not null && _activeTimers.Remove(container, out var timer))
         {
-            _activeTimer.Stop();
-            _activeTimer = null;
+            timer.Stop();
         }
 
         if (container is not null)
