@@ -36,7 +36,7 @@ public partial class AndroidToolsPage : BasePage
         var inputFile = TxtSuperInput.Text?.Trim();
         if (string.IsNullOrEmpty(inputFile) || !File.Exists(inputFile))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2472);
+            ShowError(GlobalStrings.SelectSuperImageFirst);
             return;
         }
 
@@ -66,14 +66,14 @@ public partial class AndroidToolsPage : BasePage
             var defJsonPath = mergeService.FindSuperDefJson(inputDir);
             if (defJsonPath == null)
             {
-                ShowError(GlobalStrings.ToListViewAndroid2473);
+                ShowError(GlobalStrings.SuperDefNotFound);
                 return;
             }
 
             var config = mergeService.ParseSuperDefJson(defJsonPath);
             if (config == null)
             {
-                ShowError(GlobalStrings.ToListViewAndroid2474);
+                ShowError(GlobalStrings.SuperDefParseFailed);
                 return;
             }
 
@@ -84,7 +84,7 @@ public partial class AndroidToolsPage : BasePage
             if (success)
             {
                 LogSuccess("[工具] Super合并完成!");
-                ShowSuccess(GlobalStrings.ToListViewAndroid2476);
+                ShowSuccess(GlobalStrings.SuperMergeDone);
             }
             else
             {
@@ -118,7 +118,7 @@ public partial class AndroidToolsPage : BasePage
         var file = TxtOfpInput.Text?.Trim();
         if (string.IsNullOrEmpty(file) || !File.Exists(file))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2479);
+            ShowError(GlobalStrings.SelectOfpOpsFirst);
             return;
         }
 
@@ -179,7 +179,7 @@ public partial class AndroidToolsPage : BasePage
         var file = TxtOfpInput.Text?.Trim();
         if (string.IsNullOrEmpty(file) || !File.Exists(file))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2486);
+            ShowError(GlobalStrings.SelectOpsFirst);
             return;
         }
 
@@ -228,7 +228,7 @@ public partial class AndroidToolsPage : BasePage
         var file = TxtPayloadInput.Text?.Trim();
         if (string.IsNullOrEmpty(file) || !File.Exists(file))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2489);
+            ShowError(GlobalStrings.SelectPayloadFirst);
             return;
         }
 
@@ -323,7 +323,7 @@ public partial class AndroidToolsPage : BasePage
         var part = TxtTwrpPartition.Text?.Trim();
         if (string.IsNullOrEmpty(part))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2492);
+            ShowError(GlobalStrings.EnterPartitionName);
             return;
         }
         if (!IsSafePartitionName(part))
@@ -365,7 +365,7 @@ public partial class AndroidToolsPage : BasePage
         var part = TxtTwrpPartition.Text?.Trim();
         if (string.IsNullOrEmpty(part))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2492);
+            ShowError(GlobalStrings.EnterPartitionName);
             return;
         }
         if (!IsSafePartitionName(part))
@@ -414,7 +414,7 @@ public partial class AndroidToolsPage : BasePage
         var part = TxtTwrpPartition.Text?.Trim();
         if (string.IsNullOrEmpty(part))
         {
-            ShowError(GlobalStrings.ToListViewAndroid2492);
+            ShowError(GlobalStrings.EnterPartitionName);
             return;
         }
         if (!IsSafePartitionName(part))
