@@ -127,11 +127,11 @@ public partial class LoaderPickerDialog : Window
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
             return list;
 
-        var queue = new Stack<string>();
-        queue.Push(root);
-        while (queue.Count > 0)
+        var pending = new Stack<string>();
+        pending.Push(root);
+        while (pending.Count > 0)
         {
-            var dir = queue.Pop();
+            var dir = pending.Pop();
             string[] files;
             try { files = Directory.GetFiles(dir); }
             catch { continue; }
@@ -166,7 +166,7 @@ public partial class LoaderPickerDialog : Window
             try
             {
                 foreach (var d in Directory.GetDirectories(dir))
-                    queue.Push(d);
+                    pending.Push(d);
             }
             catch { }
         }

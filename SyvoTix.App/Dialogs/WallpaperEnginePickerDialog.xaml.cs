@@ -45,13 +45,13 @@ public partial class WallpaperEnginePickerDialog : Window
             catch (Exception ex) { error = ex.Message; }
 
             var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var allU = new System.Collections.Generic.List<SyvoTix.App.Services.WallpaperEngineService.WallpaperItem>();
+            var unique = new System.Collections.Generic.List<SyvoTix.App.Services.WallpaperEngineService.WallpaperItem>();
             foreach (var it in all)
             {
                 var key = it.SourcePath ?? it.Folder;
-                if (!string.IsNullOrEmpty(key) && seen.Add(key)) allU.Add(it);
+                if (!string.IsNullOrEmpty(key) && seen.Add(key)) unique.Add(it);
             }
-            allU.Sort((a, b) =>
+            unique.Sort((a, b) =>
             {
                 var c = b.Usable.CompareTo(a.Usable);
                 return c != 0 ? c : string.Compare(a.Title, b.Title, StringComparison.CurrentCulture);
@@ -59,7 +59,7 @@ public partial class WallpaperEnginePickerDialog : Window
 
             var playable = new System.Collections.Generic.List<SyvoTix.App.Services.WallpaperEngineService.WallpaperItem>();
             int hidden = 0;
-            foreach (var it in allU)
+            foreach (var it in unique)
             {
                 if (it.SourceKind == SyvoTix.App.Services.WallpaperSourceKind.Video) playable.Add(it);
                 else hidden++;

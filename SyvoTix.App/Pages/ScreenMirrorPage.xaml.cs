@@ -240,7 +240,7 @@ public partial class ScreenMirrorPage : BasePage
 
         if (mode == "usb")
         {
-            if (ChkOtori.IsChecked == true)
+            if (ChkOtg.IsChecked == true)
             {
                 args += " --otg";
             }
@@ -252,7 +252,7 @@ public partial class ScreenMirrorPage : BasePage
         else if (mode == "wifi")
         {
             // OTG 控制仅支持 USB 连接，Wi-Fi 模式下忽略并提示
-            if (ChkOtori.IsChecked == true)
+            if (ChkOtg.IsChecked == true)
             {
                 LogWarning("[投屏] OTG 控制仅支持 USB 连接，已忽略该选项");
             }
