@@ -387,8 +387,8 @@ public partial class SettingsPage : BasePage
     {
         if (TxtLegalState == null) return;
         var v = _settings.LegalAcceptedVersion;
-        TxtLegalState.Text = v >= 3
-            ? $"已同意条款版本 v{v}（当前版本 v{3}）"
-            : $"尚未同意当前版本条款（当前版本 v{3}），下次启动时会再次提示";
+        TxtLegalState.Text = v >= Dialogs.DisclaimerDialog.CurrentVersion
+            ? $"已同意条款版本 v{v}（当前版本 v{Dialogs.DisclaimerDialog.CurrentVersion}）"
+            : $"尚未同意当前版本条款（当前版本 v{Dialogs.DisclaimerDialog.CurrentVersion}），下次启动时会再次提示";
     }
 }
