@@ -32,7 +32,7 @@ public partial class PageHeaderBar : UserControl
             nameof(Glyph),
             typeof(string),
             typeof(PageHeaderBar),
-            new PropertyMetadata((object)"\uE8A5"));
+            new PropertyMetadata("\uE8A5"));
 
     public static readonly DependencyProperty ActionsProperty =
         DependencyProperty.Register(

@@ -11,7 +11,6 @@ public partial class PayloadPage : BasePage
 {
     // Payload魔数
     private const uint MAGIC = 0x00444150;
-    private const uint MAGIC_LINUX = 0x00444150;
 
     private List<PayloadPartitionInfo> _partitions = new();
     private string _payloadPath = "";

@@ -11,10 +11,7 @@ public static class PageTransitionService
 
     private static long NextToken(UIElement element)
     {
-        var box = _tokens.GetOrCreateValue(element);
-        var next = box.Value + 1;
-        box.Value = next;
-        return next;
+        return ++_tokens.GetOrCreateValue(element).Value;
     }
 
     private static bool IsCurrent(UIElement element, long token)
@@ -42,7 +39,7 @@ public static class PageTransitionService
 
     private static async Task AnimateEntranceAsync(UIElement element, int durationMs)
     {
-        if (element is FrameworkElement { IsLoaded: false } fe)
+        if (element is FrameworkElement { IsLoaded: false })
             await Task.Delay(10);
 
         var token = NextToken(element);
