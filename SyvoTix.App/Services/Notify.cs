@@ -58,14 +58,13 @@ public static class Notify
 
     public static void Hide(Border container)
     {
-        if (container is not null && _activeTimers.Remove(container, out var timer))
+        if (container is null) return;
+
+        if (_activeTimers.Remove(container, out var timer))
         {
             timer.Stop();
         }
 
-        if (container is not null)
-        {
-            container.Visibility = Visibility.Collapsed;
-        }
+        container.Visibility = Visibility.Collapsed;
     }
 }
