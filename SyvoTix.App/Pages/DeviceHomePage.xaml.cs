@@ -16,6 +16,7 @@ public partial class DeviceHomePage : BasePage
     private bool _isAutoRefreshEnabled = false;
     private string _currentMode = "none";
     private static readonly PlatformToolsManager Tools = new();
+    private static readonly SyvoTix.Core.Services.EdlManager Edl = new();
 
     public DeviceHomePage()
     {
@@ -60,7 +61,7 @@ public partial class DeviceHomePage : BasePage
                 return;
             }
 
-            if (new SyvoTix.Core.Services.EdlManager().IsInEdlMode())
+            if (Edl.IsInEdlMode())
             {
                 Dispatcher.Invoke(() => _currentMode = "edl");
                 return;
